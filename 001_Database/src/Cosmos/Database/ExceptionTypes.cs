@@ -1,0 +1,12 @@
+namespace Cosmos.Database
+{
+    /// <summary>
+    /// Where a MyDbCommand failure came from.
+    /// </summary>
+    public enum ExceptionTypes
+    {
+        Provider,
+        Database,
+        Other
+    }
+}
