@@ -55,6 +55,7 @@ public class WindowTests {
         CosmosWindow window = Run("http://127.0.0.1:9", dataRoot, w => true);
 
         Assert.Equal(Color.FromArgb(15, 16, 14).ToArgb(), window.BackColor.ToArgb());
+        Assert.False(AtlasLauncher.English);
         Assert.Equal(saved, File.ReadAllText(state));
     }
 

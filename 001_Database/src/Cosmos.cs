@@ -95,7 +95,7 @@ internal sealed class CosmosWindow : Form {
             string lang = AtlasLauncher.Field(data, "lang");
             // Only "en" and "ko" are accepted. Anything else leaves language null, and SaveState
             // then omits it.
-            if (lang == "en" || lang == "ko") language = lang;
+            if (lang == "en" || lang == "ko") { language = lang; AtlasLauncher.English = lang == "en"; }
         }
         catch {}
     }
