@@ -37,5 +37,11 @@ public class DatabaseTests {
             Assert.Equal(ExceptionTypes.Database, failed.ExceptionType);
             Assert.IsAssignableFrom<DbException>(failed.InnerException);
         }
+
+        DbParameter id = DbProviderFactories.GetFactory("System.Data.Odbc").CreateParameter();
+        using (MyDbCommand unreachable = new MyDbCommand("Unreachable", "SELECT ?", CommandType.Text, new[] { id }, false)) {
+            Assert.Throws<MyExceptions>(() => unreachable.RetrieveScalar());
+            Assert.Throws<MyExceptions>(() => unreachable.RetrieveScalar());
+        }
     }
 }

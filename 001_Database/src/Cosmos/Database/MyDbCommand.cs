@@ -72,7 +72,7 @@ namespace Cosmos.Database
                     this.dbTransaction = this.dbConnection.BeginTransaction();
                     this.dbCommand.Transaction = dbTransaction;
                 }
-                if (this.dbParameters != null)
+                if (this.dbParameters != null && this.dbCommand.Parameters.Count == 0)
                     this.dbCommand.Parameters.AddRange(this.dbParameters);
 
                 this.dbCommand.ExecuteNonQuery();
@@ -95,7 +95,7 @@ namespace Cosmos.Database
         public object RetrieveScalar()
         {
             object result = null;
-            if (this.dbParameters != null)
+            if (this.dbParameters != null && this.dbCommand.Parameters.Count == 0)
                 this.dbCommand.Parameters.AddRange(this.dbParameters);
 
             try
@@ -122,7 +122,7 @@ namespace Cosmos.Database
             DataTable dataTable = new DataTable();
             try
             {
-                if (this.dbParameters != null)
+                if (this.dbParameters != null && this.dbCommand.Parameters.Count == 0)
                     this.dbCommand.Parameters.AddRange(this.dbParameters);
 
                 dbDataAdapter = this.dbProviderFactory.CreateDataAdapter();
