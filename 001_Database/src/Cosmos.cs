@@ -270,7 +270,7 @@ internal sealed class CosmosWindow : Form {
                 if (e.IsSuccess) { retries = 0; return; }
                 // At most 8 retries, 1.5 s apart (about 12 s), and only for connection failures.
                 // Any successful load resets the count.
-                if (!IsPassingFailure(e.WebErrorStatus) || retries >= 8) return;
+                if (!IsTransientFailure(e.WebErrorStatus) || retries >= 8) return;
                 retries++;
                 await Task.Delay(1500);
                 // The window may have closed during the delay.
@@ -290,7 +290,7 @@ internal sealed class CosmosWindow : Form {
         }
     }
 
-    internal static bool IsPassingFailure(CoreWebView2WebErrorStatus status) {
+    internal static bool IsTransientFailure(CoreWebView2WebErrorStatus status) {
         // Connection failures that are worth retrying.
         return status == CoreWebView2WebErrorStatus.CannotConnect
             || status == CoreWebView2WebErrorStatus.ConnectionReset
