@@ -5,23 +5,17 @@ namespace Cosmos.Sys
 
     public static uint GetVbeControlInfoAddr()
     {
-		unchecked {
-			return (uint)-1;
-		}
+		return uint.MaxValue;
     }
 
     public static uint GetVbeModeInfoAddr()
     {
-		unchecked {
-			return (uint)-1;
-		}
+		return uint.MaxValue;
     }
 
     public static ushort GetVbeMode()
     {
-		unchecked {
-			return (ushort)-1;
-		}
+		return ushort.MaxValue;
     }
   }
 }
